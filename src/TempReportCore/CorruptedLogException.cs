@@ -1,0 +1,12 @@
+using System;
+
+namespace TempReportCore
+{
+    public class CorruptedLogException : Exception
+    {
+        public CorruptedLogException(string message)
+            : base(message)
+        {
+        }        
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace TempReportCore
+{
+    public class DownloadCanceledException : Exception
+    {
+        public DownloadCanceledException()
+            : base()
+        {
+        }        
+    }
+}
