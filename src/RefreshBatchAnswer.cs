@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Serializer;
-using Interfaces;
 
 namespace Classes
 {

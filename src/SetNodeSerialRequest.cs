@@ -1,7 +1,6 @@
 using System;
 using Serializer;
-using TempReportCore.AccessControl;
-using Interfaces;
+using static TempReportCore.AccessControl;
 using TempReportCore;
 
 namespace Classes

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Net.Sockets;
 using uPLibrary.Networking.M2Mqtt;
 using uPLibrary.Networking.M2Mqtt.Messages;
-using TempReport.API.Reports;
 
 namespace TempReportCore
 {

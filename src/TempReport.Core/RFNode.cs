@@ -1260,7 +1260,7 @@ namespace TempReportCore
                 request.NewDateTime = DateTime.Now;
                 request.ReplyDescriptors = fields;
 
-                RefreshBatchAnswer answer = Gateway.sendMessage(request) as RefreshBatchAnswer;
+                RefreshBatchAnswer answer = Gateway.sendMessage((SerializedStuct)request) as RefreshBatchAnswer;
                 if (answer == null)
                     throw new TimeoutException();
 

@@ -1,13 +1,13 @@
 using System;
 using System.Text;
 using TempReport.API;
-using TempReportCore.Classes;
+using Classes;
 
 namespace TempReportCore
 {
     public static class Extensions
     {
-        public static int MeasurementPeriodToSeconds(MeasurementPeriod period)
+        public static int MeasurementPeriodToSeconds(this MeasurementPeriod period)
         {
             switch (period)
             {
@@ -31,7 +31,7 @@ namespace TempReportCore
             throw new Exception("Wrong MeasurementPeriod value = " + period);
         }
 
-        public static string ToHexString(byte[] array)
+        public static string ToHexString(this byte[] array)
         {
             return ToHexString(array, false);
         }

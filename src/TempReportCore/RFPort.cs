@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using TempReportCore.Classes;
+using Classes;
 using System.Diagnostics;
 using System.Threading;
 
@@ -22,7 +22,7 @@ namespace TempReportCore
           Thread.Sleep(30);
           continue;
         }
-        if (ansv.Script == TempReportCore.Classes.Script.NONE)
+        if (ansv.Script == Classes.Script.NONE)
           break;
 
         Thread.Sleep(30);

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using TempReportCore.Classes;
+using Classes;
 
 namespace TempReportCore.Engine
 {

@@ -1,6 +1,6 @@
 using System;
 using USB3GatewayFactory;
-using TempReportCore.Classes;
+using Classes;
 
 namespace TempReportCore.WUSB
 {

@@ -2,13 +2,10 @@ using System;
 using Serializer;
 using System.Text;
 using System.Security;
-using tempreport.mqtt;
 using System.Collections.Generic;
 using TempReport.API;
-using TempReport.API.MQTT;
 using Classes;
-using TempReportCore.MQTT;
-using TempReportCore.AccessControl;
+using static TempReportCore.AccessControl;
 
 namespace Classes
 {
@@ -191,7 +188,7 @@ namespace Classes
                 {
                     WatchdogCommand = WatchdogCommand
                 };
-                return TempReportCore.Gateway.sendMessage<DongleWatchdogAnswer>(request);
+                return TempReportCore.Gateway.sendMessage(request);
             }
             catch
             {

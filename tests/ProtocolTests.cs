@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Classes;
+using TempReportCore.UnitTests;
+using Xunit;
+
+namespace TempReportCore.Tests
+{
+    public class ProtocolTests
+    {
+        private static readonly DateTime Epoch = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        [Fact]
+        public void SelfTestsOfTheLibraryPass()
+        {
+            UnitTestEngine.startTest();
+        }
+
+        [Fact]
+        public void RequestSerializesCommandGroupSerialAndSecondsSince2001()
+        {
+            DateTime time = new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc);
+            byte[] bytes = new SetNodeTimeRequest() { Group = 2, NodeSerialID = 0x0A0B0C, NewDateTime = time }.ToBytes();
+
+            uint seconds = (uint)(time - Epoch).TotalSeconds;
+            Assert.Equal(new byte[] { (byte)CommandType.SetDateTime, 2, 0x0A, 0x0B, 0x0C,
+                (byte)(seconds >> 24), (byte)(seconds >> 16), (byte)(seconds >> 8), (byte)seconds }, bytes);
+        }
+
+        [Fact]
+        public void AnswerDecodesNestedStructsBitsAndNullDateAndEncodesBack()
+        {
+            uint seconds = 800000000;
+            string hex = "3002" + "0BB8" + "000104D307" + "FF00000000" + "FF00000000" + "0003" + "89"
+                + seconds.ToString("X8") + "00000000";
+
+            GetNodeStatusAnswer answer = SerializedStuct.fromString<GetNodeStatusAnswer>(hex);
+
+            Assert.Equal(2, answer.LogStat);
+            Assert.Equal(3000, answer.Bvolt);
+            Assert.Equal(DataFormat.TEMP_M100_P309, answer.Sensor1.Format);
+            Assert.Equal("T 23.5°C", answer.Sensor1.FormatedValue);
+            Assert.Equal(MeasurementPeriod._1_Min, answer.Sensor1.Period);
+            Assert.False(answer.Sensor2.isExist);
+            Assert.Equal(3, answer.Pages);
+            Assert.Equal(MeasurementPeriod._5_Min, answer.ReportDescription.ReportPeriod);
+            Assert.True(answer.ReportDescription.IsDatalogReportEnabled);
+            Assert.Equal(Epoch.AddSeconds(seconds), answer.NodeTime.ToUniversalTime());
+            Assert.Null(answer.InfoTimeStamp);
+            Assert.Equal(hex, answer.ToString());
+        }
+
+        [Fact]
+        public void BatchAnswerDecodesEachFieldByItsOwnCoding()
+        {
+            uint start = 790000000;
+            List<byte> bytes = new List<byte>() { 4,
+                (byte)BatchFields.FLD_NODE_TYPE, (byte)RFNodeType.LoggerWEC_01,
+                (byte)BatchFields.FLD_SW_REV, 2, 18,
+                (byte)BatchFields.FLD_BVOLT, 0x0B, 0xB8,
+                (byte)BatchFields.FLD_STARTTIME, (byte)(start >> 24), (byte)(start >> 16), (byte)(start >> 8), (byte)start };
+
+            RefreshBatchAnswer answer = SerializedStuct.fromBytes<RefreshBatchAnswer>(bytes.ToArray());
+
+            Assert.Equal(RFNodeType.LoggerWEC_01, answer.GetField<RFNodeType>(BatchFields.FLD_NODE_TYPE));
+            Assert.Equal(2018, answer.GetField<Revision>(BatchFields.FLD_SW_REV).ToInt());
+            Assert.Equal(3000, answer.GetField<int>(BatchFields.FLD_BVOLT));
+            Assert.Equal(Epoch.AddSeconds(start), answer.GetField<DateTime?>(BatchFields.FLD_STARTTIME).Value.ToUniversalTime());
+            Assert.False(answer.IsFieldExist(BatchFields.FLD_PAGES));
+        }
+    }
+}
