@@ -66,6 +66,11 @@ namespace TempReportCore
                 gateways.Add(key, value);
             }
 
+            public void AddStatic(string key, GatewayInfo value)
+            {
+                staticGateways[key] = value;
+            }
+
             public bool Remove(string key)
             {
                 return gateways.Remove(key);
@@ -151,6 +156,10 @@ namespace TempReportCore
                 if (string.IsNullOrEmpty(item.IPAddress) == false)
                 {
                     gw.IsStaticIP = true;
+                    lock (gateways)
+                    {
+                        gateways.AddStatic(item.MAC, new GatewayInfo() { MacAddress = item.MAC, IPAddress = IPAddress.Parse(item.IPAddress), LastPing = DateTime.Now });
+                    }
                 }
 
                 gw.Mac = item.MAC;
