@@ -138,7 +138,7 @@ namespace TempReportCore
                         DateTime parsedTime;
                         DateTime epoch = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                         parsedTime = epoch.AddSeconds(time);
-                        String mac = e.Topic.Substring(16);
+                        String mac = e.Topic.Substring(19);
 
                         lock (gateways)
                         {
