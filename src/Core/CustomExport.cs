@@ -11,7 +11,17 @@ namespace TempReportCore
 		
 		public static void MarkAllPagesAsProcessed()
 		{
-			
+			foreach (int serial in TempReport.API.PlugIns.Database.GetAllNodes())
+			{
+				foreach (string logID in TempReport.API.PlugIns.Database._getLogs(serial))
+				{
+					foreach (int pageNumber in TempReport.API.PlugIns.Database._getLogsPages(serial, logID))
+					{
+						byte[] pageData = TempReport.API.PlugIns.Database.getPage(serial, logID, pageNumber);
+						TempReport.API.PlugIns.Database.setLogPageExportedValue("MQTT", serial, logID, pageNumber, DataLog.GetAmountOfMeasurements(new List<byte[]>() { pageData }));
+					}
+				}
+			}
 		}
 
 		public static void RegisterPage(int serial, string logID, int pageNumber, byte[] pageData)
@@ -24,7 +34,7 @@ namespace TempReportCore
             {
                 int paremeters;
                 DataLog.getLog(new List<byte[]>() { pageData }, serial, false, out paremeters);
-                if (paremeters == 1)
+                if (paremeters == 0)
                 {
                     TempReport.API.PlugIns.Database.setLogPageExportedValue("MQTT", serial, logID, pageNumber, amountOfMeasurements);
                 }

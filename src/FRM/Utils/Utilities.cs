@@ -51,7 +51,7 @@ namespace ZenlaVo.Lib
             String def = @"C:\T-TECW\";
             String rtn = def;
 
-            Microsoft.Win32.RegistryKey root = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
+            Microsoft.Win32.RegistryKey root = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default);
             if (root != null)
             {
                 Microsoft.Win32.RegistryKey hkey = root.OpenSubKey(@"SOFTWARE\Temperature Technology\T-TECW");
