@@ -17,7 +17,7 @@ namespace TempReportCore.Communication
 		{
 			private void SetClient(string client)
 			{
-				typeof(SmtpClient).GetField("clientDomain", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(this, client);
+				typeof(SmtpClient).GetField("clientDomain", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.SetValue(this, client);
 			}
 			public SmtpClientEx()
 				: base()
