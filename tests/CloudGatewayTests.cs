@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Classes;
@@ -24,20 +23,7 @@ namespace TempReportCore.Tests
         {
             Broker = Process.Start(new ProcessStartInfo("mosquitto", "-p 1883") { UseShellExecute = false, RedirectStandardError = true });
             Broker.BeginErrorReadLine();
-            GatewayFixture.WaitFor(delegate
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", 1883))
-                    {
-                        return true;
-                    }
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
-            });
+            GatewayFixture.WaitForPort(1883);
             gateway.Simulator.StartCloud("127.0.0.1");
             Settings.CloudUrl = "mqtt://127.0.0.1";
             Cloud = GatewayFixture.WaitFor(() => Gateway.GetAllGateways().FirstOrDefault(g => g.Name == "(Cloud) Simulator" && g.Factory.IsAvailable(GatewayFixture.Mac)));

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Microsoft.Win32;
 using TempReportCore.Communication;
@@ -30,20 +29,7 @@ namespace TempReportCore.Tests
             smtp = Start("/usr/bin/python3", "-u -m aiosmtpd -n -l 127.0.0.1:25");
             smtp.OutputDataReceived += (sender, e) => { lock (Received) Received.AppendLine(e.Data); };
             smtp.BeginOutputReadLine();
-            GatewayFixture.WaitFor(delegate
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", 25))
-                    {
-                        return true;
-                    }
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
-            });
+            GatewayFixture.WaitForPort(25);
             using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).CreateSubKey(ParametersKey))
             {
                 oldNameServer = key.GetValue("NameServer");

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using GatewaySimulator;
 using TempReport.API;
@@ -46,6 +47,27 @@ namespace TempReportCore.Tests
                 Thread.Sleep(100);
             }
             throw new TimeoutException("Waited 30 s in vain.");
+        }
+
+        /// <summary>
+        /// Waits until a server listens on the TCP port of 127.0.0.1
+        /// </summary>
+        public static void WaitForPort(int port)
+        {
+            WaitFor(delegate
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port))
+                    {
+                        return true;
+                    }
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            });
         }
 
         public void Dispose()
