@@ -233,7 +233,8 @@ namespace TempReportCore.Tests
             Settings.IsUseCustomProxy = false;
 
             string installPath = TempDirectory();
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Temperature Technology\T-TECW"))
+            RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+            using (RegistryKey key = machine.CreateSubKey(@"SOFTWARE\Temperature Technology\T-TECW"))
             {
                 key.SetValue("InstallPath", installPath);
             }
@@ -243,7 +244,7 @@ namespace TempReportCore.Tests
             }
             finally
             {
-                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Temperature Technology");
+                machine.DeleteSubKeyTree(@"SOFTWARE\Temperature Technology");
             }
             Assert.Equal(Path.Combine(@"C:\T-TECW\", "Logs", "7"), Utilities.getLogsPath(7));
         }
