@@ -64,6 +64,7 @@ namespace TempReportCore.Tests
         [Fact]
         public void ReportOnThePublicTopicRaisesOnReport()
         {
+            fixture.Logger(101).Stop(DateTime.UtcNow);
             ReadRFReportAnswer report = null;
             Gateway.OnReportEventHandler onReport = r => report = r;
             Gateway.OnReport += onReport;

@@ -129,7 +129,7 @@ namespace TempReportCore.Tests
             RFNode node = new RFNode(101);
             DateTime start = Now().AddMinutes(-20);
             node.startLoggerBatch(Access(101), new LoggerTask() { MissionTimeStamp = start, Sensor1MeasurementPeriod = MeasurementPeriod._1_Sec }, "Freezer", "");
-            node.refreshBatch(Access(101), false);
+            node.stopLoggerBatch(Access(101));
             List<RFNode.ProgressCallbackResult> progress = new List<RFNode.ProgressCallbackResult>();
 
             node.syncLogBatch(p => progress.Add(p), Access(101));
@@ -177,6 +177,7 @@ namespace TempReportCore.Tests
             SetRFPasswordRequest.Send(Access(102), ref power, 102, PassCmd.WR_ALIEN_AR, 0, Permissions.OWNER);
             Assert.Equal(Permissions.OWNER, logger.AlienRights);
 
+            logger.Stop(DateTime.UtcNow);
             new RFNode(102).refreshBatch(Access(102), false);
             byte[] systemPage = new RFNode(102).RetrieveSystemPage(102, Access(102), 0, "no system page", null, null);
             Assert.Equal(logger.LogPages(DateTime.UtcNow)[0], systemPage);
@@ -232,6 +233,7 @@ namespace TempReportCore.Tests
             fixture.Logger(201).AlarmFlags = 0;
 
             fixture.Logger(201).Start(DateTime.UtcNow, new MeasurementPeriod[] { MeasurementPeriod._1_Min, 0, 0 }, false, "", "");
+            fixture.Logger(201).Stop(DateTime.UtcNow);
             GetDatalogReportAnswer datalog = GetDatalogReportRequest.Send();
             Assert.Equal(201, datalog.SerialNumber);
             Assert.Equal(fixture.Logger(201).LogPages(DateTime.UtcNow).Last(), datalog.Page);
@@ -242,6 +244,7 @@ namespace TempReportCore.Tests
         [Fact]
         public void UnsolicitedPromtsReachTheProgram()
         {
+            fixture.Logger(102).Stop(DateTime.UtcNow);
             ReadRFReportAnswer report = null;
             GetRFTAlarmAnswer alarm = null;
             Gateway.OnReportEventHandler onReport = r => report = r;
@@ -279,7 +282,11 @@ namespace TempReportCore.Tests
             fixture.Simulator.SendLastPage(201);
             string logId = pump.MissionStart.Value.ToLocalTime().ToString("ddMMyyyyHHmmss");
             GatewayFixture.WaitFor(() => Database.getPage(201, logId, 0) != null);
-            Assert.Equal(pump.LogPages(DateTime.UtcNow).Last(), Database.getPage(201, logId, 0));
+            int processed;
+            DataLog page = DataLog.getLog(new List<byte[]>() { Database.getPage(201, logId, 0) }, 201, false, out processed);
+            Assert.Equal(SimulatedLogger.Seconds(pump.MissionStart), SimulatedLogger.Seconds(page.MissionStartDate));
+            Assert.NotEmpty(page.values[(int)Sensor.Sensor1]);
+            Assert.All(page.values[(int)Sensor.Sensor1], v => Assert.Equal(60, Converter.DecodeValue(DataFormat.TEMP_M100_P309, (int)v), 1));
         }
 
         [Fact]

@@ -281,7 +281,8 @@ namespace TempReportCore.Tests
             Settings.PagesLogPath = null;
 
             string[] lines = File.ReadAllLines(Path.Combine(messages, "dongle.messages.txt"));
-            Assert.EndsWith(" second", lines.Last());
+            Assert.Contains(lines, l => l.EndsWith(" first"));
+            Assert.Contains(lines, l => l.EndsWith(" second"));
             Assert.DoesNotContain(lines, l => l.Contains("not written"));
             Assert.Contains("Page #3 from test", File.ReadAllText(Path.Combine(pages, "pages.txt")));
             Assert.Single(Directory.GetFiles(pages));

@@ -339,7 +339,7 @@ namespace GatewaySimulator
                 case PrescriptCommand.StopOrRun:
                     if (param == 0)
                     {
-                        logger.IsRunning = false;
+                        logger.Stop(now);
                     }
                     else
                     {
@@ -378,7 +378,7 @@ namespace GatewaySimulator
             switch (batchNumber)
             {
                 case 2:
-                    logger.IsRunning = false;
+                    logger.Stop(now);
                     break;
                 case 3:
                     logger.AlarmFlags = 0;

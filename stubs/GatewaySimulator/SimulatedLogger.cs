@@ -28,6 +28,7 @@ namespace GatewaySimulator
 
         public DateTime? MissionStart;
         public bool IsRunning;
+        public DateTime? StoppedAt;
         public bool IsWrapAround;
         public MeasurementPeriod[] Periods = new MeasurementPeriod[3];
         public byte LogId;
@@ -70,9 +71,27 @@ namespace GatewaySimulator
             Location = location;
             MissionComment = missionComment;
             IsRunning = true;
+            StoppedAt = null;
             AlarmFlags = 0;
             LogId++;
             InfoTimeStamp = DateTime.UtcNow;
+        }
+
+        /// <summary>
+        /// Stops the mission: what it logged until now stays in the log
+        /// </summary>
+        public void Stop(DateTime now)
+        {
+            IsRunning = false;
+            StoppedAt = now;
+        }
+
+        /// <summary>
+        /// The time the log reaches: now while the mission runs, else when it stopped
+        /// </summary>
+        private DateTime End(DateTime now)
+        {
+            return IsRunning ? now : StoppedAt ?? now;
         }
 
         /// <summary>
@@ -126,11 +145,11 @@ namespace GatewaySimulator
         public int LoggedCount(int sensor, DateTime now)
         {
             int seconds = Periods[sensor].MeasurementPeriodToSeconds();
-            if (!IsRunning || seconds == 0 || Formats[sensor] == DataFormat.NoSensor || MissionStart > now)
+            if (MissionStart == null || seconds == 0 || Formats[sensor] == DataFormat.NoSensor || MissionStart > End(now))
             {
                 return 0;
             }
-            return (int)((now - MissionStart.Value).TotalSeconds / seconds) + 1;
+            return (int)((End(now) - MissionStart.Value).TotalSeconds / seconds) + 1;
         }
 
         /// <summary>
@@ -194,7 +213,7 @@ namespace GatewaySimulator
 
             List<KeyValuePair<DateTime, byte[]>> records = new List<KeyValuePair<DateTime, byte[]>>();
             List<byte> last = new List<byte>() { 0x14 };
-            last.AddRange(Int4(Seconds(now)));
+            last.AddRange(Int4(Seconds(End(now))));
             last.AddRange(new byte[] { 0xFF, 0xFF });
             for (int s = 0; s < 3; s++)
             {
@@ -206,7 +225,7 @@ namespace GatewaySimulator
                     records.Add(new KeyValuePair<DateTime, byte[]>(MissionStart.Value.AddSeconds(k * period),
                         new byte[] { (byte)((int)(Sensor.Sensor1 + s) << 4), (byte)(((raw >> 16) & 0x0F) << 4 | 2), (byte)(raw >> 8), (byte)raw }));
                 }
-                int ago = count == 0 ? 0xFFFF : (int)(now - MissionStart.Value.AddSeconds((count - 1) * period)).TotalSeconds;
+                int ago = count == 0 ? 0xFFFF : (int)(End(now) - MissionStart.Value.AddSeconds((count - 1) * period)).TotalSeconds;
                 last.AddRange(new byte[] { (byte)(ago >> 8), (byte)ago });
             }
             foreach (KeyValuePair<DateTime, byte[]> record in records.OrderBy(r => r.Key))
