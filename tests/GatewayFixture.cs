@@ -76,6 +76,9 @@ namespace TempReportCore.Tests
         }
     }
 
+    /// <summary>
+    /// The tests over the library's static state (Gateway, Database, Settings, the log files) run one at a time
+    /// </summary>
     [CollectionDefinition("Gateway")]
     public class GatewayCollection : ICollectionFixture<GatewayFixture>
     {

@@ -181,6 +181,11 @@ namespace TempReportCore.Tests
             new RFNode(102).refreshBatch(Access(102), false);
             byte[] systemPage = new RFNode(102).RetrieveSystemPage(102, Access(102), 0, "no system page", null, null);
             Assert.Equal(logger.LogPages(DateTime.UtcNow)[0], systemPage);
+            RFPort.wakeUpNode(ref power, 102, Access(102));
+            Assert.True(logger.IsAwake);
+            Assert.Equal(SimulatedLogger.Seconds(logger.SecurityTimeStamp), SimulatedLogger.Seconds(new RFNode(102).SecurityTimeStamp));
+            new RFNode(102).sleep();
+            Assert.False(logger.IsAwake);
             WriteNodeBinaryUDBRequest.Send(Access(102), ref power, 102, BinaryUDBNo.EEPROM, 3, new byte[] { 7, 8, 9 });
             Assert.Equal(new byte[] { 7, 8, 9 }, logger.Eeprom[3 * 256]);
         }

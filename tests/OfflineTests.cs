@@ -16,6 +16,7 @@ using ZenlaVo.Lib;
 
 namespace TempReportCore.Tests
 {
+    [Collection("Gateway")]
     public class OfflineTests
     {
         private static DataLog Parse(params byte[][] pages)

@@ -219,6 +219,10 @@ namespace GatewaySimulator
                         status = RunPrescript(logger, (PrescriptCommand)r.readByte(), r.readByte(), now);
                         break;
                     case (byte)CommandType.WakeUpNode:
+                        if (logger != null)
+                        {
+                            logger.IsAwake = true;
+                        }
                         if (logger != null && request[6] == 0)
                         {
                             payload.AddRange(new WakeUpNodeAnswer() { AlarmTimeStamp = logger.SecurityTimeStamp }.ToBytes());
@@ -335,6 +339,7 @@ namespace GatewaySimulator
             {
                 case PrescriptCommand.Sleep:
                     logger.IsLoggerMode |= param == 1;
+                    logger.IsAwake = false;
                     return Success;
                 case PrescriptCommand.StopOrRun:
                     if (param == 0)

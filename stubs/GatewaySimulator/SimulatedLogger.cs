@@ -49,6 +49,7 @@ namespace GatewaySimulator
         public string[] PasswordComments = { "", "", "", "" };
         public DateTime SecurityTimeStamp = DateTime.UtcNow;
         public bool IsLoggerMode;
+        public bool IsAwake;
         public Dictionary<int, byte[]> Eeprom = new Dictionary<int, byte[]>();
 
         /// <summary>
