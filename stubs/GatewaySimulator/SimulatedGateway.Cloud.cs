@@ -38,7 +38,7 @@ namespace GatewaySimulator
         private void RequestPublished(object sender, MqttMsgPublishEventArgs e)
         {
             List<byte> data = e.Message.ToList();
-            if (isStopped || data.Count < 3 || USB3GatewayFactory.Usb3GatewayFactory.CalculateCRC(data, data.Count - 2) != (data[data.Count - 2] << 8 | data[data.Count - 1]))
+            if (isStopped || !IsIntact(data))
             {
                 return;
             }

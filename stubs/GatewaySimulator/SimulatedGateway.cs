@@ -185,7 +185,7 @@ namespace GatewaySimulator
                         payload.AddRange(Report(lastReported ?? Loggers.First(), now).ToBytes());
                         break;
                     case (byte)CommandType.ReadDataLoggg:
-                        logger = Loggers.LastOrDefault(l => l.LogPages(now).Count > 0);
+                        logger = Loggers.LastOrDefault(l => l.MissionStart != null);
                         if (logger == null)
                         {
                             status = DongleError;
@@ -731,7 +731,7 @@ namespace GatewaySimulator
                     }
                     frame.Add((byte)b);
                 }
-                if (frame.Count < 3 || USB3GatewayFactory.Usb3GatewayFactory.CalculateCRC(frame, frame.Count - 2) != (frame[frame.Count - 2] << 8 | frame[frame.Count - 1]))
+                if (!IsIntact(frame))
                 {
                     return;
                 }
@@ -744,6 +744,14 @@ namespace GatewaySimulator
                 byte[] answer = Handle(frame.Skip(1).Take(frame.Count - 3).ToArray(), delegate (byte[] promt) { write(new List<byte>() { nonce, 0x4B }.Concat(promt).ToList()); });
                 write(new List<byte>() { nonce }.Concat(answer).ToList());
             }
+        }
+
+        /// <summary>
+        /// True when a frame [nonce, request, CRC-16] is long enough and its CRC matches
+        /// </summary>
+        private static bool IsIntact(List<byte> frame)
+        {
+            return frame.Count >= 3 && USB3GatewayFactory.Usb3GatewayFactory.CalculateCRC(frame, frame.Count - 2) == (frame[frame.Count - 2] << 8 | frame[frame.Count - 1]);
         }
 
         public void Dispose()
