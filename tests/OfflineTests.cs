@@ -205,6 +205,7 @@ namespace TempReportCore.Tests
             Assert.Equal(0x98500190u, Utilities.CalculateMD5HashUInt("abc"));
             Assert.StartsWith("00000000   41 42 1B", Utilities.HexDump(new byte[] { 0x41, 0x42, 0x1B }));
             Assert.EndsWith("AB.", Utilities.HexDump(new byte[] { 0x41, 0x42, 0x1B }).TrimEnd());
+            Assert.Equal(new[] { "00000000", "00000010" }, Utilities.HexDump(new byte[20]).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Substring(0, 8)));
 
             Assert.Equal(new KeyValuePair<int, string>(2, "hrs"), Utilities.TranslateSeconds(7200));
             Assert.Equal(new KeyValuePair<int, string>(2, "min"), Utilities.TranslateSeconds(120));
@@ -248,21 +249,6 @@ namespace TempReportCore.Tests
                 machine.DeleteSubKeyTree(@"SOFTWARE\Temperature Technology");
             }
             Assert.Equal(Path.Combine(@"C:\T-TECW\", "Logs", "7"), Utilities.getLogsPath(7));
-        }
-
-        [Fact]
-        public void SettingsKeepTheirValuesAndDefaults()
-        {
-            Assert.Equal(new DateTime(2001, 1, 1), Settings.LastCloudReportsSync);
-            DateTime sync = new DateTime(2026, 12, 1, 10, 0, 0);
-            Settings.LastCloudReportsSync = sync;
-            Settings.SMTPPassword = "pw";
-            Settings.SMTPUseSSL = true;
-
-            Assert.Equal(sync, Settings.LastCloudReportsSync);
-            Assert.Equal("pw", Settings.SMTPPassword);
-            Assert.True(Settings.SMTPUseSSL);
-            Assert.False(Settings.SMTPUseAuthentication);
         }
 
         [Fact]

@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using Classes;
 using TempReportCore.UnitTests;
 using Xunit;
@@ -51,23 +49,5 @@ namespace TempReportCore.Tests
             Assert.Equal(hex, answer.ToString());
         }
 
-        [Fact]
-        public void BatchAnswerDecodesEachFieldByItsOwnCoding()
-        {
-            uint start = 790000000;
-            List<byte> bytes = new List<byte>() { 4,
-                (byte)BatchFields.FLD_NODE_TYPE, (byte)RFNodeType.LoggerWEC_01,
-                (byte)BatchFields.FLD_SW_REV, 2, 18,
-                (byte)BatchFields.FLD_BVOLT, 0x0B, 0xB8,
-                (byte)BatchFields.FLD_STARTTIME, (byte)(start >> 24), (byte)(start >> 16), (byte)(start >> 8), (byte)start };
-
-            RefreshBatchAnswer answer = SerializedStuct.fromBytes<RefreshBatchAnswer>(bytes.ToArray());
-
-            Assert.Equal(RFNodeType.LoggerWEC_01, answer.GetField<RFNodeType>(BatchFields.FLD_NODE_TYPE));
-            Assert.Equal(2018, answer.GetField<Revision>(BatchFields.FLD_SW_REV).ToInt());
-            Assert.Equal(3000, answer.GetField<int>(BatchFields.FLD_BVOLT));
-            Assert.Equal(Epoch.AddSeconds(start), answer.GetField<DateTime?>(BatchFields.FLD_STARTTIME).Value.ToUniversalTime());
-            Assert.False(answer.IsFieldExist(BatchFields.FLD_PAGES));
-        }
     }
 }

@@ -1215,7 +1215,8 @@ namespace TempReportCore
                                              BatchFields.FLD_ALIEN_AR_RD    ,
                                              BatchFields.FLD_PASS0_AR_RD    ,
                                              BatchFields.FLD_PASS1_AR_RD    ,
-                                             BatchFields.FLD_PASS2_AR_RD
+                                             BatchFields.FLD_PASS2_AR_RD    ,
+                                             BatchFields.FLD_PASS3_AR_RD
                                          };
 
                 AccessControl.Password domain = AccessControl.getDomainAccess(AccessControl.ItemType.Logger, this.SerialNumber, AccessControl.Domain);

@@ -118,6 +118,7 @@ namespace TempReportCore
                 {
                     foreach (KeyValuePair<string, GatewayInfo> item in staticGateways)
                     {
+                        item.Value.LastPing = DateTime.Now;
                         yield return item;
                     }
                     foreach (KeyValuePair<string, GatewayInfo> item in gateways)
