@@ -481,36 +481,113 @@ namespace GatewaySimulator
                 answer.Add(field);
                 switch ((BatchFields)field)
                 {
-                    case BatchFields.FLD_NODE_TYPE: answer.Add((byte)logger.Type); break;
-                    case BatchFields.FLD_SW_REV: answer.AddRange(logger.SoftwareRevision.ToBytes()); break;
-                    case BatchFields.FLD_HW_REV: answer.AddRange(logger.HardwareRevision.ToBytes()); break;
-                    case BatchFields.FLD_BOOT_REV: answer.AddRange(logger.BootloaderRevision.ToBytes()); break;
-                    case BatchFields.FLD_RSSI: answer.Add(0x40); break;
-                    case BatchFields.FLD_BVOLT: answer.AddRange(Int2(logger.BatteryVoltage)); break;
-                    case BatchFields.FLD_PAGES: answer.AddRange(Int2(logger.LogPages(now).Count)); break;
-                    case BatchFields.FLD_INFO_TIMESTAMP: answer.AddRange(SimulatedLogger.Int4(SimulatedLogger.Seconds(logger.InfoTimeStamp))); break;
-                    case BatchFields.FLD_ACS_TIMESTAMP: answer.AddRange(SimulatedLogger.Int4(SimulatedLogger.Seconds(logger.SecurityTimeStamp))); break;
-                    case BatchFields.FLD_TIME: answer.AddRange(SimulatedLogger.Int4(SimulatedLogger.Seconds(now + logger.ClockOffset))); break;
-                    case BatchFields.FLD_LOGSTAT: answer.Add(logger.LogStat(now)); break;
-                    case BatchFields.FLD_RF_REPORTS: answer.AddRange(new RF_Reports() { ReportPeriod = logger.ReportPeriod, IsDatalogReportEnabled = logger.DatalogTask != 0 }.ToBytes()); break;
-                    case BatchFields.FLD_STARTTIME: answer.AddRange(SimulatedLogger.Int4(SimulatedLogger.Seconds(logger.MissionStart))); break;
-                    case BatchFields.FLD_BATLOG_CNT: answer.AddRange(SimulatedLogger.Int4(0)); break;
-                    case BatchFields.FLD_DOMAIN_AR: answer.AddRange(Int2((int)(domain == logger.Domain ? logger.DomainRights : logger.AlienRights))); break;
-                    case BatchFields.FLD_ALIEN_AR: answer.AddRange(Int2((int)logger.AlienRights)); break;
-                    case BatchFields.FLD_ORRV_BATT: answer.AddRange(new OrrvBatt() { ORRV = logger.BatteryImpedance, BATT = (byte)(logger.BatteryVoltage / 100) }.ToBytes()); break;
-                    case BatchFields.FLD_DOMAIN_AR_RD: answer.AddRange(Int2((int)logger.DomainRights)); break;
-                    case BatchFields.FLD_ALIEN_AR_RD: answer.AddRange(Int2((int)logger.AlienRights)); break;
+                    case BatchFields.FLD_NODE_TYPE:
+                        answer.Add((byte)logger.Type);
+                        break;
+
+                    case BatchFields.FLD_SW_REV:
+                        answer.AddRange(logger.SoftwareRevision.ToBytes());
+                        break;
+
+                    case BatchFields.FLD_HW_REV:
+                        answer.AddRange(logger.HardwareRevision.ToBytes());
+                        break;
+
+                    case BatchFields.FLD_BOOT_REV:
+                        answer.AddRange(logger.BootloaderRevision.ToBytes());
+                        break;
+
+                    case BatchFields.FLD_RSSI:
+                        answer.Add(0x40);
+                        break;
+
+                    case BatchFields.FLD_BVOLT:
+                        answer.AddRange(Int2(logger.BatteryVoltage));
+                        break;
+
+                    case BatchFields.FLD_PAGES:
+                        answer.AddRange(Int2(logger.LogPages(now).Count));
+                        break;
+
+                    case BatchFields.FLD_INFO_TIMESTAMP:
+                        answer.AddRange(SimulatedLogger.Int4(SimulatedLogger.Seconds(logger.InfoTimeStamp)));
+                        break;
+
+                    case BatchFields.FLD_ACS_TIMESTAMP:
+                        answer.AddRange(SimulatedLogger.Int4(SimulatedLogger.Seconds(logger.SecurityTimeStamp)));
+                        break;
+
+                    case BatchFields.FLD_TIME:
+                        answer.AddRange(SimulatedLogger.Int4(SimulatedLogger.Seconds(now + logger.ClockOffset)));
+                        break;
+
+                    case BatchFields.FLD_LOGSTAT:
+                        answer.Add(logger.LogStat(now));
+                        break;
+
+                    case BatchFields.FLD_RF_REPORTS:
+                        answer.AddRange(new RF_Reports() { ReportPeriod = logger.ReportPeriod, IsDatalogReportEnabled = logger.DatalogTask != 0 }.ToBytes());
+                        break;
+
+                    case BatchFields.FLD_STARTTIME:
+                        answer.AddRange(SimulatedLogger.Int4(SimulatedLogger.Seconds(logger.MissionStart)));
+                        break;
+
+                    case BatchFields.FLD_BATLOG_CNT:
+                        answer.AddRange(SimulatedLogger.Int4(0));
+                        break;
+
+                    case BatchFields.FLD_DOMAIN_AR:
+                        answer.AddRange(Int2((int)(domain == logger.Domain ? logger.DomainRights : logger.AlienRights)));
+                        break;
+
+                    case BatchFields.FLD_ALIEN_AR:
+                        answer.AddRange(Int2((int)logger.AlienRights));
+                        break;
+
+                    case BatchFields.FLD_ORRV_BATT:
+                        answer.AddRange(new OrrvBatt() { ORRV = logger.BatteryImpedance, BATT = (byte)(logger.BatteryVoltage / 100) }.ToBytes());
+                        break;
+
+                    case BatchFields.FLD_DOMAIN_AR_RD:
+                        answer.AddRange(Int2((int)logger.DomainRights));
+                        break;
+
+                    case BatchFields.FLD_ALIEN_AR_RD:
+                        answer.AddRange(Int2((int)logger.AlienRights));
+                        break;
+
                     default:
                         int n = SensorField(field, BatchFields.FLD_SNS1_VAL, BatchFields.FLD_SNS3_VAL);
-                        if (n >= 0) { answer.AddRange(Int2(logger.RawValue(n, now))); break; }
+                        if (n >= 0)
+                        {
+                            answer.AddRange(Int2(logger.RawValue(n, now)));
+                            break;
+                        }
                         n = SensorField(field, BatchFields.FLD_SNS1_DESCR, BatchFields.FLD_SNS3_DESCR);
-                        if (n >= 0) { answer.AddRange(new SensorTypeFormat() { Type = logger.Formats[n] == DataFormat.NoSensor ? SensorType.NOT_PLUGGED : (SensorType)logger.Formats[n], Format = logger.Formats[n] }.ToBytes()); break; }
+                        if (n >= 0)
+                        {
+                            answer.AddRange(new SensorTypeFormat() { Type = logger.Formats[n] == DataFormat.NoSensor ? SensorType.NOT_PLUGGED : (SensorType)logger.Formats[n], Format = logger.Formats[n] }.ToBytes());
+                            break;
+                        }
                         n = SensorField(field, BatchFields.FLD_SNS1_PER, BatchFields.FLD_SNS3_PER);
-                        if (n >= 0) { answer.Add((byte)logger.Periods[n]); break; }
+                        if (n >= 0)
+                        {
+                            answer.Add((byte)logger.Periods[n]);
+                            break;
+                        }
                         n = SensorField(field, BatchFields.FLD_SNS1LOG_CNT, BatchFields.FLD_SNS3LOG_CNT);
-                        if (n >= 0) { answer.AddRange(SimulatedLogger.Int4((uint)logger.LoggedCount(n, now))); break; }
+                        if (n >= 0)
+                        {
+                            answer.AddRange(SimulatedLogger.Int4((uint)logger.LoggedCount(n, now)));
+                            break;
+                        }
                         n = SensorField(field, BatchFields.FLD_PASS0_AR, BatchFields.FLD_PASS3_AR);
-                        if (n >= 0) { answer.AddRange(Int2((int)logger.RightsOf(passwords[n]))); break; }
+                        if (n >= 0)
+                        {
+                            answer.AddRange(Int2((int)logger.RightsOf(passwords[n])));
+                            break;
+                        }
                         n = SensorField(field, BatchFields.FLD_PASS0_AR_RD, BatchFields.FLD_PASS3_AR_RD);
                         answer.AddRange(Int2((int)logger.PasswordRights[n]));
                         break;
