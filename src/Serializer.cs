@@ -294,7 +294,6 @@ namespace Serializer
                     case Coding.DateTime01012001:
                         {
                             DateTime time = (DateTime)entry.getValue(instance);
-                            time = time.ToUniversalTime();
                             if (time == DateTime.MinValue)
                             {
                                 agregator.AddByte(0);
@@ -304,6 +303,7 @@ namespace Serializer
                             }
                             else
                             {
+                                time = time.ToUniversalTime();
                                 TimeSpan ts = time - new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                                 int seconds = (int)ts.TotalSeconds;
 
@@ -827,7 +827,7 @@ namespace Serializer
                     }
                 case Coding.Bits1:
                     {
-                        result = data.ReadBit() ? 1 : 0;
+                        result = (byte)(data.ReadBit() ? 1 : 0);
                         return true;
                     }
                 case Coding.Bits2:
@@ -843,6 +843,21 @@ namespace Serializer
                 case Coding.Bits4:
                     {
                         result = data.read4Bits();                        
+                        return true;
+                    }
+                case Coding.Bits5:
+                    {
+                        result = data.read5Bits();
+                        return true;
+                    }
+                case Coding.Bits6:
+                    {
+                        result = (byte)(data.read5Bits() | (data.ReadBit() ? 0x20 : 0));
+                        return true;
+                    }
+                case Coding.Bits7:
+                    {
+                        result = (byte)(data.read5Bits() | (data.read2Bits() << 5));
                         return true;
                     }
                 case Coding.BooleanBit:

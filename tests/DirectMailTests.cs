@@ -33,7 +33,7 @@ namespace TempReportCore.Tests
             using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).CreateSubKey(ParametersKey))
             {
                 oldNameServer = key.GetValue("NameServer");
-                key.SetValue("NameServer", "127.0.0.1");
+                key.SetValue("NameServer", "127.0.0.1, 127.0.0.1");
             }
         }
 

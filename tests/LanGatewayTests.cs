@@ -297,6 +297,11 @@ namespace TempReportCore.Tests
             Assert.Throws<TimeoutException>(() => Gateway.sendMessage(new RunPrescriptRequest() { NodeSerialID = 102, PrescriptCommand = (PrescriptCommand)9 }));
             fixture.Simulator.Loggers.ForEach(l => l.AlarmFlags = 0);
             Assert.Null(Gateway.sendMessage(new GetRFTAlarmRequest()));
+
+            Database.setGateway(new GatewayInfo() { MAC = "0A0000000003", Name = "Unplugged" });
+            Gateway.factory = Gateway.GetAllGateways().First(g => g.Name == "(LAN) Unplugged");
+            Task waiting = Task.Run(() => RFPort.WaitForScriptComplete());
+            Assert.Equal("Gateway is not responding.", Assert.Throws<AggregateException>(() => waiting.Wait(15000)).InnerException.Message);
         }
     }
 }

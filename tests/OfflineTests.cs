@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using Classes;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -113,6 +115,21 @@ namespace TempReportCore.Tests
             Assert.True(nodes.isInTheList(302));
             MQTTExport.MarkAllPagesAsProcessed();
             Assert.Equal(17, Database.getLogPageExportedValue("MQTT", 302, logId, 0));
+
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                byte[] lastMeasurement = new byte[] { 0x14 }.Concat(LogPages.Seconds(LogPages.Start.AddMinutes(30))).Concat(new byte[] { 0xFF, 0xFF, 0, 0, 0xFF, 0xFF, 0xFF, 0xFF }).ToArray();
+                DataLogHistory.RegisterPage(303, logId, 1, LogPages.Page(1, LogPages.Special(lastMeasurement)));
+                DataLogHistory.RegisterPage(303, logId, 0, LogPages.Mission());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Equal(LogPages.Start.AddMinutes(30).ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture),
+                new RFNode(303).Logs.Single().LastMeasurement);
         }
 
         [Fact]
@@ -124,13 +141,13 @@ namespace TempReportCore.Tests
             Assert.Equal(11175, Converter.EncodeValue(DataFormat.TEMP15_M202_P453, 21.5));
             Assert.Equal(21.5, Converter.DecodeValue(DataFormat.TEMP16_M202_P453, 22350));
             Assert.Equal(21.5, Converter.DecodeValue(DataFormat.TEMP15_M202_P453, 11175));
-            Assert.Equal(3000, Converter.DecodeValue(DataFormat.VOLT_10mV, 300));
+            Assert.Equal(3, Converter.DecodeValue(DataFormat.VOLT_10mV, 300));
             Assert.Equal("T 21.5°C", Converter.FormatValueText(DataFormat.TEMP_M100_P309, 1215));
             Assert.Equal("T 21.50°C", Converter.FormatValueText(DataFormat.TEMP16_M202_P453, 22350));
             Assert.Equal("H 45.5%", Converter.FormatValueText(DataFormat.RHUM_0_100, 455));
             Assert.Equal("L 50.0%", Converter.FormatValueText(DataFormat.LIQUID_0_100, 500));
             Assert.Equal("A 30mA", Converter.FormatValueText(DataFormat.AC_CURR_0_10A, 3));
-            Assert.Equal("V 3000.0V", Converter.FormatValueText(DataFormat.VOLT_10mV, 300));
+            Assert.Equal("V 3.0V", Converter.FormatValueText(DataFormat.VOLT_10mV, 300));
             Assert.Equal(-273.15, Converter.DecodeValue(DataFormat.TEMP_M100_P309, 5), 2);
             Assert.Equal(-273.15, Converter.DecodeValue(DataFormat.TEMP16_M202_P453, 0), 2);
             Assert.Equal(-273.15, Converter.DecodeValue(DataFormat.TEMP15_M202_P453, 0), 2);
@@ -146,13 +163,15 @@ namespace TempReportCore.Tests
         public void DiffFindsChangesAndMergesThemBack()
         {
             Dictionary<string, object> first = new Dictionary<string, object>() { { "name", "A" }, { "age", 3 }, { "gone", "x" },
-                { "home", new Dictionary<string, object>() { { "city", "Rome" }, { "zip", "1" } } }, { "note", null } };
+                { "home", new Dictionary<string, object>() { { "city", "Rome" }, { "zip", "1" } } }, { "note", null },
+                { "same", new[] { 1 } }, { "tags", new[] { 1, 2 } } };
             Dictionary<string, object> second = new Dictionary<string, object>() { { "name", "B" }, { "age", 3 },
-                { "home", new Dictionary<string, object>() { { "city", "Oslo" }, { "zip", "1" } } }, { "note", "n" }, { "added", true } };
+                { "home", new Dictionary<string, object>() { { "city", "Oslo" }, { "zip", "1" } } }, { "note", "n" },
+                { "same", new[] { 1 } }, { "tags", new[] { 1, 3 } }, { "added", true }, { "sizes", new[] { 4 } } };
 
             Diff diff = Diff.Compare(first, second);
 
-            Assert.Equal(new[] { "name", "note", "added" }, diff.me.Keys);
+            Assert.Equal(new[] { "name", "note", "tags", "added", "sizes" }, diff.me.Keys);
             Assert.Equal(new[] { "gone" }, diff.robj);
             Assert.Equal(new[] { "city" }, diff.diff["home"].me.Keys);
             Assert.Equal(JsonConvert.SerializeObject(second), JsonConvert.SerializeObject(Diff.Merge(first, diff)));
@@ -206,6 +225,12 @@ namespace TempReportCore.Tests
             Assert.StartsWith("00000000   41 42 1B", Utilities.HexDump(new byte[] { 0x41, 0x42, 0x1B }));
             Assert.EndsWith("AB.", Utilities.HexDump(new byte[] { 0x41, 0x42, 0x1B }).TrimEnd());
             Assert.Equal(new[] { "00000000", "00000010" }, Utilities.HexDump(new byte[20]).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Substring(0, 8)));
+            Assert.Equal(new List<int>() { 1, 0, 0, 0, 0, 0 }, Utilities.BitSplit_Old(8, new List<byte>() { 1, 0, 0, 0, 0, 0 }));
+            Utilities.BigNumber number = new Utilities.BigNumber();
+            number.AddSelf(int.MaxValue);
+            number.AddSelf(int.MaxValue);
+            number.AddSelf(2);
+            Assert.Equal(new[] { 0, 0, 0, 0, 1 }, Enumerable.Range(0, 5).Select(i => number.popBit(256)));
 
             Assert.Equal(new KeyValuePair<int, string>(2, "hrs"), Utilities.TranslateSeconds(7200));
             Assert.Equal(new KeyValuePair<int, string>(2, "min"), Utilities.TranslateSeconds(120));

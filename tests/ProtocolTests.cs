@@ -1,13 +1,38 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Classes;
+using Serializer;
 using TempReportCore.UnitTests;
 using Xunit;
 
 namespace TempReportCore.Tests
 {
+    [Collection("Gateway")]
     public class ProtocolTests
     {
         private static readonly DateTime Epoch = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        /// <summary>
+        /// The bit codings that no answer of the library reads yet, a one-bit byte, and a date left unset
+        /// </summary>
+        public class OddBits : SerializedStuct
+        {
+            [SerializedType(Coding.Bits1)]
+            public byte Flag { get; set; }
+
+            [SerializedType(Coding.Bits5)]
+            public byte Five { get; set; }
+
+            [SerializedType(Coding.Bits6)]
+            public byte Six { get; set; }
+
+            [SerializedType(Coding.Bits7)]
+            public byte Seven { get; set; }
+
+            [SerializedType(Coding.DateTime01012001)]
+            public DateTime Unset { get; set; }
+        }
 
         [Fact]
         public void SelfTestsOfTheLibraryPass()
@@ -49,5 +74,32 @@ namespace TempReportCore.Tests
             Assert.Equal(hex, answer.ToString());
         }
 
+        [Fact]
+        public void EveryBitCodingAndAnUnsetDateRoundTripWestOfUtc()
+        {
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                byte[] bytes = new OddBits() { Flag = 1, Five = 21, Six = 42, Seven = 99 }.ToBytes();
+                OddBits back = SerializedStuct.fromBytes<OddBits>(bytes);
+
+                Assert.Equal(new byte[] { 1, 21, 42, 99 }, new[] { back.Flag, back.Five, back.Six, back.Seven });
+                Assert.Equal(DateTime.MinValue, back.Unset);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
+        public void LanFrameEscapesACrcThatEndsInAnEscapeByte()
+        {
+            Assert.Equal(new byte[] { 0x1B, 0x04, 0x1B, 0x03 }, EthernetGatewayFactory.EncodeMessage(new List<byte>() { 131 }).Skip(4));
+            Assert.Equal(new byte[] { 0x1B, 0x06, 0x1B, 0x03 }, EthernetGatewayFactory.EncodeMessage(new List<byte>() { 176 }).Skip(4));
+        }
     }
 }

@@ -49,11 +49,11 @@ namespace TempReportCore
         {
             get
             {
-                return UserSettings.getString("MQTTPassword");
+                return UserSettings.getString("MQTTPassword", null, true);
             }
             set
             {
-                UserSettings.set("MQTTPassword", value);
+                UserSettings.set("MQTTPassword", value, true);
             }
         }
 

@@ -57,7 +57,7 @@ namespace TempReportCore
                     if (lastMeasurement > maxLast)
                     {
                         DateTime aux = lastMeasurement.Value;
-                        string lastdb = aux.ToString("dd/MM/yyyy HH:mm:ss");
+                        string lastdb = aux.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                         Database.setLogsParameter(serialNumber, logId, "LastMeasurement", lastdb);
                     }
                 }

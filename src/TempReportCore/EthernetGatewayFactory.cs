@@ -428,12 +428,13 @@ namespace TempReportCore
             do
             {
                 bool isDone = true;
+                bool hasNext;
 
                 switch (e.Current)
                 {
                     case 0x1B:
-                        e.MoveNext();
-                        if (e.Current == 0x1B)
+                        hasNext = e.MoveNext();
+                        if (hasNext && e.Current == 0x1B)
                         {
                             message.Add(0x1B);
                             message.Add(0x05);
@@ -442,13 +443,13 @@ namespace TempReportCore
                         {
                             message.Add(0x1B);
                             message.Add(0x04);
-                            isDone = false;
+                            isDone = !hasNext;
                         }
                         break;
 
                     case 0x2B:
-                        e.MoveNext();
-                        if (e.Current == 0x2B)
+                        hasNext = e.MoveNext();
+                        if (hasNext && e.Current == 0x2B)
                         {
                             message.Add(0x1B);
                             message.Add(0x07);
@@ -457,7 +458,7 @@ namespace TempReportCore
                         {
                             message.Add(0x1B);
                             message.Add(0x06);
-                            isDone = false;
+                            isDone = !hasNext;
                         }
                         break;
                     default:

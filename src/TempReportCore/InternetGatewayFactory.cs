@@ -110,13 +110,13 @@ namespace TempReportCore
                             PrivateMessageTopic = "zenlavo_cloud/private/" + CloudClientID;
                             clientSub = new MqttClient(mqUrl);
                             clientSub.MqttMsgPublishReceived += EventPublished;
-                            clientSub.Subscribe(new string[] { "zenlavo_cloud/public/+", "zenlavo_cloud/ping/+", PrivateMessageTopic + "/+" },
-                                                   new byte[] { MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE });
                         }
                     }
                     else if (!clientSub.IsConnected)
                     {
                         clientSub.Connect(CloudClientID);
+                        clientSub.Subscribe(new string[] { "zenlavo_cloud/public/+", "zenlavo_cloud/ping/+", PrivateMessageTopic + "/+" },
+                                               new byte[] { MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE });
                     }
                     Thread.Sleep(100);
                 }

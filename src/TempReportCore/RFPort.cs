@@ -16,6 +16,11 @@ namespace TempReportCore
       Classes.DongleGetStatusRequest req = new Classes.DongleGetStatusRequest();
       while (true)
       {
+        if (swatch.ElapsedMilliseconds > 10000)
+        {
+          throw new Exception("Gateway is not responding.");
+        }
+
         Classes.DongleGetStatusAnswer ansv = Gateway.sendMessage(req);
         if (ansv == null)
         {
@@ -26,11 +31,6 @@ namespace TempReportCore
           break;
 
         Thread.Sleep(30);
-
-        if (swatch.ElapsedMilliseconds > 10000)
-        {
-          throw new Exception("Gateway is not responding.");
-        }
       }
     }
 

@@ -20,8 +20,8 @@ namespace GatewaySimulator
         {
             mqtt = new MqttClient(broker);
             mqtt.MqttMsgPublishReceived += RequestPublished;
-            mqtt.Subscribe(new string[] { "zenlavo_cloud/private/" + Mac + "/+" }, new byte[] { MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE });
             mqtt.Connect("simulator-" + Mac);
+            mqtt.Subscribe(new string[] { "zenlavo_cloud/private/" + Mac + "/+" }, new byte[] { MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE });
             Run(delegate
             {
                 while (!isStopped)

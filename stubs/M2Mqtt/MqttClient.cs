@@ -1,7 +1,6 @@
 // Stand-in for the M2Mqtt library (uPLibrary.Networking.M2Mqtt), which no package registry here serves:
 // a small MQTT 3.1.1 client over TCP (port 1883) with only the members InternetGatewayFactory and the gateway
-// simulator call. QoS 0, 1 and 2 both ways, keep-alive pings; topics subscribed to before Connect are
-// subscribed once connected.
+// simulator call. QoS 0, 1 and 2 both ways, keep-alive pings; like Publish, Subscribe needs a connected client.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -50,7 +49,6 @@ namespace uPLibrary.Networking.M2Mqtt
         private Stream stream;
         private object writeLocker = new object();
         private ushort packetId;
-        private List<KeyValuePair<string, byte>> subscriptions = new List<KeyValuePair<string, byte>>();
         private HashSet<ushort> receivedExactlyOnce = new HashSet<ushort>();
         private volatile bool isConnected;
 
@@ -67,7 +65,7 @@ namespace uPLibrary.Networking.M2Mqtt
         }
 
         /// <summary>
-        /// Connects with a clean session and subscribes to every topic asked for so far; returns the CONNACK code
+        /// Connects with a clean session, so that no subscription of an earlier connection is kept; returns the CONNACK code
         /// </summary>
         public byte Connect(string clientId)
         {
@@ -101,27 +99,24 @@ namespace uPLibrary.Networking.M2Mqtt
             Thread pinger = new Thread(pingWorker);
             pinger.IsBackground = true;
             pinger.Start();
-
-            lock (subscriptions)
-            {
-                foreach (KeyValuePair<string, byte> s in subscriptions)
-                {
-                    sendSubscribe(new string[] { s.Key }, new byte[] { s.Value });
-                }
-            }
             return 0;
         }
 
         public ushort Subscribe(string[] topics, byte[] qosLevels)
         {
-            lock (subscriptions)
+            if (!isConnected)
             {
-                for (int i = 0; i < topics.Length; i++)
-                {
-                    subscriptions.Add(new KeyValuePair<string, byte>(topics[i], qosLevels[i]));
-                }
-                return isConnected ? sendSubscribe(topics, qosLevels) : (ushort)0;
+                throw new IOException("MQTT client is not connected.");
             }
+            ushort id = nextPacketId();
+            List<byte> body = new List<byte>() { (byte)(id >> 8), (byte)id };
+            for (int i = 0; i < topics.Length; i++)
+            {
+                addString(body, topics[i]);
+                body.Add(qosLevels[i]);
+            }
+            send(0x82, body);
+            return id;
         }
 
         public ushort Publish(string topic, byte[] message, byte qosLevel, bool retain)
@@ -141,19 +136,6 @@ namespace uPLibrary.Networking.M2Mqtt
             }
             body.AddRange(message);
             send((byte)(0x30 | (qosLevel << 1) | (retain ? 1 : 0)), body);
-            return id;
-        }
-
-        private ushort sendSubscribe(string[] topics, byte[] qosLevels)
-        {
-            ushort id = nextPacketId();
-            List<byte> body = new List<byte>() { (byte)(id >> 8), (byte)id };
-            for (int i = 0; i < topics.Length; i++)
-            {
-                addString(body, topics[i]);
-                body.Add(qosLevels[i]);
-            }
-            send(0x82, body);
             return id;
         }
 

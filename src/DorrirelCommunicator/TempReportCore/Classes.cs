@@ -71,7 +71,7 @@ namespace Classes
 					return ((float)rawValue / 10.0f);
 
 				case DataFormat.VOLT_10mV:
-					return ((float)rawValue * 10);
+					return ((float)rawValue / 100.0f);
 
 				case DataFormat.AC_CURR_0_10A:
 					return ((float)rawValue * 10);

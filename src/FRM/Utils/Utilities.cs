@@ -594,6 +594,7 @@ namespace ZenlaVo.Lib
                         long num = (buf[pos] + value + over);
                         buf[pos] = (uint)(num & 0xFFFFFFFF);
                         over = (int)(num >> 32);
+                        value = 0;
 
                         pos++;
                     }
@@ -626,7 +627,7 @@ namespace ZenlaVo.Lib
                         over = (int)(num >> 32);
                         pos++;
                     }
-                    while (over != 0);
+                    while (over != 0 || pos < buf.Count);
                 }
                 else
                     throw new NotSupportedException("Negative values are not supported");

@@ -67,7 +67,7 @@ namespace TempReportCore.NewCloud
                     var token = pair.Value;
                     var pposition = obj1[pair.Key];
                     if (token.Type == JTokenType.Integer || token.Type == JTokenType.Boolean || 
-                        token.Type == JTokenType.Float || token.Type == JTokenType.Date || token.Type == JTokenType.String)
+                        token.Type == JTokenType.Float || token.Type == JTokenType.Date || token.Type == JTokenType.String || token.Type == JTokenType.Array)
                     {
                         if (pposition == null)
                         {
@@ -99,7 +99,7 @@ namespace TempReportCore.NewCloud
                             {
                                 throw new NotImplementedException();
                             }
-                            if (!pposition.Equals(token))
+                            if (!JToken.DeepEquals(pposition, token))
                             {
                                 if (r == null)
                                 {
@@ -158,7 +158,7 @@ namespace TempReportCore.NewCloud
                     }
                     else
                     {
-                        throw new Exception("Unsupported type " + pposition.Type);
+                        throw new Exception("Unsupported type " + token.Type);
                     }
                 }
                 return r;

@@ -308,7 +308,7 @@ namespace TempReportCore.Communication
 			{
 				return null;
 			}
-			return servers.Split(' ');
+			return servers.Split(new char[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
 		}
 
 		public class DnsQuery
