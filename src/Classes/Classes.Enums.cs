@@ -126,7 +126,7 @@ namespace Classes
         RFTRevision = 0x46,
         RFTRelay = 0x47,
         ReadLastRFReport = 0x48,
-        ReadDataLoggg = 0x49,
+        ReadDataLog = 0x49,
         NodeCommand = 0x57,
         SetDateTime = 0x5A,
         RunPrescription = 0x5B,

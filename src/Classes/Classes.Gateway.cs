@@ -511,7 +511,7 @@ namespace Classes
     public class ReadAlarmTaskUDBRequest : SerializedStuct
     {
         [SerializedType(Coding.Byte)]
-        public byte Command { get { return 0x57; } }
+        public byte Command { get { return (byte)CommandType.NodeCommand; } }
         [SerializedType(Coding.Byte)]
         public byte Group { get; set; }
         [SerializedType(Coding.Integer3)]
@@ -553,7 +553,7 @@ namespace Classes
     public class ReadNodeTextUDBRequest : SerializedStuct
     {
         [SerializedType(Coding.Byte)]
-        public byte Command { get { return 0x57; } }
+        public byte Command { get { return (byte)CommandType.NodeCommand; } }
         [SerializedType(Coding.Byte)]
         public byte Group { get; set; }
         [SerializedType(Coding.Integer3)]

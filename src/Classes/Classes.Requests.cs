@@ -466,7 +466,7 @@ namespace Classes
     public class GetDatalogReportRequest : SerializedStuct
     {
         [Serializer.SerializedType(Serializer.Coding.Byte)]
-        public byte Command { get { return (byte)CommandType.ReadDataLoggg;} }
+        public byte Command { get { return (byte)CommandType.ReadDataLog;} }
         
         public static GetDatalogReportAnswer Send()
         {

@@ -49,7 +49,7 @@ namespace Classes
         {
             get
             {
-                return 0x45;
+                return (byte)DataCommand.SET_BASE;
             }
         }
 

@@ -1008,7 +1008,7 @@ namespace TempReportCore
 			}
 		}
 
-		public string СachedInfoTimeStamp
+		public string CachedInfoTimeStamp
 		{
 			get
 			{

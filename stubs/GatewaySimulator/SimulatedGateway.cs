@@ -184,7 +184,7 @@ namespace GatewaySimulator
                     case (byte)CommandType.ReadLastRFReport:
                         payload.AddRange(Report(lastReported ?? Loggers.First(), now).ToBytes());
                         break;
-                    case (byte)CommandType.ReadDataLoggg:
+                    case (byte)CommandType.ReadDataLog:
                         logger = Loggers.LastOrDefault(l => l.MissionStart != null);
                         if (logger == null)
                         {
