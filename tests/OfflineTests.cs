@@ -23,8 +23,7 @@ namespace TempReportCore.Tests
     {
         private static DataLog Parse(params byte[][] pages)
         {
-            int processed;
-            return DataLog.getLog(pages.ToList(), 101, false, out processed);
+            return DataLog.getLog(pages.ToList(), 101, false, out _);
         }
 
         private static List<double> Readings(DataLog log, Sensor sensor)

@@ -62,22 +62,22 @@ namespace Classes
 			switch (format)
 			{
 				case DataFormat.TEMP_M100_P309:
-					double v = ((float)rawValue / 10.0f) - 100.0f;
+					double v = (rawValue / 10.0f) - 100.0f;
 					if (v <= -99)
 						v = -273.15f;
 					return v;
 
 				case DataFormat.RHUM_0_100:
-					return ((float)rawValue / 10.0f);
+					return (rawValue / 10.0f);
 
 				case DataFormat.VOLT_10mV:
-					return ((float)rawValue / 100.0f);
+					return (rawValue / 100.0f);
 
 				case DataFormat.AC_CURR_0_10A:
 					return ((float)rawValue * 10);
 
 				case DataFormat.LIQUID_0_100:
-					return ((float)rawValue / 10.0f);
+					return (rawValue / 10.0f);
 
 				case DataFormat.TEMP16_M202_P453:
 					if (rawValue == 0)
@@ -1254,7 +1254,7 @@ namespace Classes
 			// fill query structure out
 			GetNodeRevisionRequest q = new GetNodeRevisionRequest();
 			q.NodeSerialID = nodeSerialId;
-			q.Group = (byte)0;
+			q.Group = 0;
 
 			// perform test
 			return Gateway.sendMessageToNode<GetNodeRevisionAnswer>(access, nodeSerialId, ref TxPower, q);

@@ -601,7 +601,7 @@ namespace Serializer
 
             public uint readInteger4()
             {
-                return (uint)
+                return
                     (0
                      + (((uint) readByte()) << 24)
                      + (((uint) readByte()) << 16)
@@ -611,7 +611,7 @@ namespace Serializer
             }
             public ulong readInteger6()
             {
-                return (ulong)
+                return
                     (0
                     + (((ulong)readByte()) << 40)
                     + (((ulong)readByte()) << 32)
@@ -640,13 +640,13 @@ namespace Serializer
 
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 1;
 
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 6;
 
@@ -658,19 +658,19 @@ namespace Serializer
                 byte value = 0;
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 1;
 
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 1;
 
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 5;
 
@@ -682,25 +682,25 @@ namespace Serializer
                 byte value = 0;
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 1;
                 
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 1;
 
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 1;
 
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 4;
 
@@ -712,31 +712,31 @@ namespace Serializer
                 byte value = 0;
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 1;
 
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 1;
 
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 1;
 
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 1;
 
                 if (ReadBit())
                 {
-                    value |= (byte)(0x80);
+                    value |= 0x80;
                 }
                 value >>= 3;
 

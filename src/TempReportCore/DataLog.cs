@@ -568,12 +568,12 @@ namespace TempReportCore
         }
         public static uint extractInt3(byte[] logData, int offset)
         {
-            return 0+(uint)logData[offset + 0] * 256*256 + (uint)logData[offset + 1] * 256 + (uint)logData[offset + 2];
+            return 0+(uint)logData[offset + 0] * 256*256 + (uint)logData[offset + 1] * 256 + logData[offset + 2];
         }
         
         public static uint extractInt3(List<byte> logData, int offset)
         {
-            return 0 + (uint)logData[offset + 0] * 256 * 256 + (uint)logData[offset + 1] * 256 + (uint)logData[offset + 2];
+            return 0 + (uint)logData[offset + 0] * 256 * 256 + (uint)logData[offset + 1] * 256 + logData[offset + 2];
         }
 
         public static int GetAmountOfMeasurements(List<byte[]> data)

@@ -639,8 +639,8 @@ namespace TempReportCore
                                 // check CRC;
                                 if (
                                     (UInt16)(0x0000 +
-                                    (UInt16)((UInt16)currentMessage[len - 2] << 8) +
-                                    ((UInt16)currentMessage[len - 1])) != newCRC)
+                                    (UInt16)(currentMessage[len - 2] << 8) +
+                                    currentMessage[len - 1]) != newCRC)
                                 {
                                     TCPLog.Write("Received message have wrong CRC.");
                                     allData.Clear();

@@ -394,7 +394,7 @@ namespace TempReportCore
             var result = SerializedStuct.fromBytes<T>(tmp.ToArray(), 0);
             if (result is NodeAnswerStuct)
             {
-                (result as NodeAnswerStuct).BatteryImpedance = (BatteryImpedance)((int)impedance & 15);
+                (result as NodeAnswerStuct).BatteryImpedance = (BatteryImpedance)(impedance & 15);
             }
             return result;
         }
@@ -571,21 +571,21 @@ namespace TempReportCore
 
                     byte sensorFlag = data[28];
                     var currentIdx = 29;
-                    if ((sensorFlag & (byte)0x40)!=0)
+                    if ((sensorFlag & 0x40)!=0)
                     {
                         report.Sensor1Type = (SensorType)data[currentIdx++];
                         report.Sensor1Format = (DataFormat)data[currentIdx++];
                         report.Sensor1Value = data[currentIdx++] * 256;
                         report.Sensor1Value += data[currentIdx++];
                     }
-                    if ((sensorFlag & (byte)0x20) != 0)
+                    if ((sensorFlag & 0x20) != 0)
                     {
                         report.Sensor2Type = (SensorType)data[currentIdx++];
                         report.Sensor2Format = (DataFormat)data[currentIdx++];
                         report.Sensor2Value = data[currentIdx++] * 256;
                         report.Sensor2Value += data[currentIdx++];
                     }
-                    if ((sensorFlag & (byte)0x10) != 0)
+                    if ((sensorFlag & 0x10) != 0)
                     {
                         report.Sensor3Type = (SensorType)data[currentIdx++];
                         report.Sensor3Format = (DataFormat)data[currentIdx++];

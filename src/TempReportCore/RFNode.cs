@@ -580,7 +580,7 @@ namespace TempReportCore
                 if (this.Updated.HasValue)
                 {
 
-                    int hours = (int)((TimeSpan)(DateTime.Now - this.Updated.Value)).TotalHours;
+                    int hours = (int)(DateTime.Now - this.Updated.Value).TotalHours;
                     if (hours > 87600)
                     {
                         return "The data were never updated.";
@@ -1261,7 +1261,7 @@ namespace TempReportCore
                 request.NewDateTime = DateTime.Now;
                 request.ReplyDescriptors = fields;
 
-                RefreshBatchAnswer answer = Gateway.sendMessage((SerializedStuct)request) as RefreshBatchAnswer;
+                RefreshBatchAnswer answer = Gateway.sendMessage((SerializedStuct)request);
                 if (answer == null)
                     throw new TimeoutException();
 
@@ -1342,7 +1342,7 @@ namespace TempReportCore
                 }
      
                 if (answer.IsFieldExist(BatchFields.FLD_ORRV_BATT))
-                    this.BatteryState = (BatteryImpedance?)(int)(answer.GetField<OrrvBatt>(BatchFields.FLD_ORRV_BATT).ORRV & 0x0F);
+                    this.BatteryState = (BatteryImpedance?)(answer.GetField<OrrvBatt>(BatchFields.FLD_ORRV_BATT).ORRV & 0x0F);
                 else
                     this.BatteryState = null;
 
@@ -1505,7 +1505,7 @@ namespace TempReportCore
                         continue;
 
                     // reject wrong Log ID
-                    if (logid.HasValue && logid != (int)answer.Dat[0])
+                    if (logid.HasValue && logid != answer.Dat[0])
                         continue;
 
                     // reject wrong page number

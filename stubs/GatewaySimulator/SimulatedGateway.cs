@@ -252,7 +252,7 @@ namespace GatewaySimulator
 
         private static DateTime? Date(uint seconds)
         {
-            return seconds == 0 ? (DateTime?)null : new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds);
+            return seconds == 0 ? null : new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds);
         }
 
         private byte ReadUDB(SimulatedLogger logger, UDBType type, byte number, int offset, int count, DateTime now, List<byte> payload)

@@ -51,7 +51,7 @@ namespace TempReportCore.Engine
                   string s = (string)item;
 
                   if (s.Length == 0)
-                    item = (DateTime?)null;
+                    item = null;
                   else
                     item = DateTime.Parse(s);
                 }

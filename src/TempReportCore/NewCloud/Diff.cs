@@ -195,7 +195,7 @@ namespace TempReportCore.NewCloud
             JObject rr = null;
             if (profile1 != null)
             {
-                rr = (JObject)(((JToken)profile1).DeepClone());
+                rr = (JObject)(profile1.DeepClone());
             }
             if (diff.me != null)
             {

@@ -38,7 +38,7 @@ namespace ZenlaVo.Lib
                 sw.WriteLine(timeOfLog.Minute);
                 sw.WriteLine(timeOfLog.Second);
 
-                sw.WriteLine((int)DTAChecksum(data, rate, serialString, comments, timeOfLog, numOfPoints, DTASymbol)); //checksum for fidelity
+                sw.WriteLine(DTAChecksum(data, rate, serialString, comments, timeOfLog, numOfPoints, DTASymbol)); //checksum for fidelity
 
                 foreach (string str in comments)
                 {
