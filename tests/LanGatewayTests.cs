@@ -294,7 +294,7 @@ namespace TempReportCore.Tests
         public void ErrorStatusesGiveTheExceptionsTheCodeIntends()
         {
             Assert.Throws<TimeoutException>(() => GetNodeRevisionRequest.Send(Access(999), ref power, 999));
-            Assert.Throws<TimeoutException>(() => Gateway.sendMessage(new RunPrescriptRequest() { NodeSerialID = 102, PrescriptCommand = (PrescriptCommand)9 }));
+            Assert.StartsWith("Dongle answer: Illegal parameters", Assert.Throws<Exception>(() => Gateway.sendMessage(new RunPrescriptRequest() { NodeSerialID = 102, PrescriptCommand = (PrescriptCommand)9 })).Message);
             fixture.Simulator.Loggers.ForEach(l => l.AlarmFlags = 0);
             Assert.Null(Gateway.sendMessage(new GetRFTAlarmRequest()));
 

@@ -1047,13 +1047,13 @@ namespace Serializer
                     case Coding.LengthAndBytes:
                     {
                         byte[] data = (byte[])entry.Value;
-                        s += "    " + entry.Name + "[" + data.Length + "] : " + data + "\n";
+                        s += "    " + entry.Name + "[" + (data?.Length ?? 0) + "] : " + data + "\n";
                     }
                         break;
 
                     case Coding.Struct:
                     {
-                        s += toString(entry.Value as SerializedStuct);
+                        s += toString((entry.Value ?? Activator.CreateInstance(entry.FieldType)) as SerializedStuct);
                     }
                         break;
                     case Coding.ReservedBytes:

@@ -467,7 +467,7 @@ namespace TempReportCore
                         var prevByte = r.ReadByte();
                         if (prevByte == 0)
                         {
-                            yield return message;
+                            continue;
                         }
                         else
                         {

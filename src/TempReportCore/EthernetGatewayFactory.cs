@@ -554,6 +554,7 @@ namespace TempReportCore
             }
             catch
             {
+                sck.Close();
                 throw new TimeoutException("Unable to contact the gateway. (TCP connection failed)");
             }
             

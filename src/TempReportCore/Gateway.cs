@@ -163,6 +163,10 @@ namespace TempReportCore
                             result = _sendMessage<T>(request);
                         }
                     }
+                    if (result == null && typeof(T) != typeof(VoidNodeAnswer))
+                    {
+                        throw new System.TimeoutException();
+                    }
                 }
                 catch (Serializer.Serializer.WrongMessageSizeException)
                 {
@@ -729,7 +733,7 @@ namespace TempReportCore
                                     return true;
                                 }
 
-                                if (pageNumber < (pageNumber - 512))
+                                if (pageToDelete < (pageNumber - 512))
                                 {
                                     return true;
                                 }
@@ -898,7 +902,7 @@ namespace TempReportCore
                 }
                 catch (Exception)
                 {
-                    throw new TimeoutException();
+                    throw;
                 }
             }
             

@@ -48,9 +48,11 @@ namespace TempReportCore.Communication
 			{
 				try
 				{
-					var client = new SmtpClientEx(ip.ToString(), 25, mailServer);
-					client.Send(from, to, subject, body);
-					return true;
+					using (var client = new SmtpClientEx(ip.ToString(), 25, mailServer))
+					{
+						client.Send(from, to, subject, body);
+						return true;
+					}
 				}
 				catch (Exception ex)
 				{
@@ -80,6 +82,10 @@ namespace TempReportCore.Communication
 		private static IPAddress[] GetMailExchangeServer(string domainName)
 		{
 			IPHostEntry ipHostEntry = GetIPHostEntryForMailExchange(domainName);
+			if (ipHostEntry == null)
+			{
+				return new IPAddress[0];
+			}
 			if (ipHostEntry.AddressList.Length > 0)
 			{
 				return ipHostEntry.AddressList;
@@ -88,7 +94,7 @@ namespace TempReportCore.Communication
 			{
 				return Dns.GetHostAddresses(ipHostEntry.Aliases[0]);
 			}
-			return null;
+			return new IPAddress[0];
 		}
 
 		private static IPHostEntry GetIPHostEntryForMailExchange(string domainName)
@@ -128,10 +134,11 @@ namespace TempReportCore.Communication
 		private static byte[] QueryServer(byte[] query, IPAddress serverIP)
 		{
 			byte[] result = null;
+			Socket tempSocket = null;
 			try
 			{
 				var serverEP = new IPEndPoint(serverIP, 53);
-				var tempSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+				tempSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 				EndPoint localEP = new IPEndPoint(IPAddress.Any, 0);
 				tempSocket.Bind(localEP);
 				tempSocket.Connect(serverEP);
@@ -142,11 +149,13 @@ namespace TempReportCore.Communication
 					result = new byte[512];
 					tempSocket.Receive(result);
 				}
-
-				tempSocket.Close();
 			}
 			catch
 			{
+			}
+			finally
+			{
+				tempSocket?.Close();
 			}
 			return result;
 		}

@@ -197,7 +197,7 @@ namespace TempReportCore.NewCloud
             {
                 rr = (JObject)(profile1.DeepClone());
             }
-            if (diff.me != null)
+            if (diff?.me != null)
             {
                 foreach (var p in diff.me)
                 {
@@ -211,7 +211,7 @@ namespace TempReportCore.NewCloud
                     }
                 }
             }
-            if (diff.diff != null)
+            if (diff?.diff != null)
             {
                 foreach (var p in diff.diff)
                 {
@@ -219,7 +219,7 @@ namespace TempReportCore.NewCloud
                     rr[p.Key] = t;
                 }
             }
-            if (diff.robj != null)
+            if (diff?.robj != null)
             {
                 foreach (var p in diff.robj)
                 {

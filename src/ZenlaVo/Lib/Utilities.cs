@@ -62,7 +62,9 @@ namespace ZenlaVo.Lib
                         rtn = def;
                     else
                         rtn += "\\";
+                    hkey.Close();
                 }
+                root.Close();
             }
 
             return rtn;
@@ -298,7 +300,7 @@ namespace ZenlaVo.Lib
                 shiftCounter++;
                 if (shiftCounter == n)
                 {
-                    res.Add((byte)currentRes);
+                    res.Add((int)currentRes);
                     currentRes = 0;
                     shiftCounter = 0;
                 }
